@@ -637,3 +637,13 @@ internal sealed class SetupForm : Form
         public bool WantsVercelSupabase { get; set; }
     }
 }
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.Run(new SetupForm());
+    }
+}
