@@ -1,21 +1,23 @@
 using System.Text.Json;
 
-// The wizard's windows and environment belong to the whole test process, so tests run one at a time.
+// The wizard's windows and PATH belong to the whole test process, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AiRemoteSetup.Tests;
 
 /// <summary>
-/// Opens SetupForm as the program does, with its state file in a new temporary XDG_DATA_HOME, and
-/// drives it through its own controls.
+/// Opens SetupForm as the program does, with its state file in a new temporary XDG_DATA_HOME and
+/// the stand-ins of stubs/ first on PATH, and drives it through its own controls.
 /// </summary>
 internal sealed class Wizard : IDisposable
 {
+    public static readonly string StubsFolder = FindStubs();
     public readonly string StatePath;
     public readonly SetupForm Form;
 
     public Wizard(object? state = null)
     {
+        UseStubs();
         var data = Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName());
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         StatePath = Path.Combine(data, "AI-Remote-Setup", "setup-state.json");
@@ -27,6 +29,13 @@ internal sealed class Wizard : IDisposable
         Form = new SetupForm();
         Form.Show();
         Application.DoEvents();
+    }
+
+    public static void UseStubs()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(StubsFolder + ":"))
+            Environment.SetEnvironmentVariable("PATH", StubsFolder + ":" + path);
     }
 
     /// <summary>"Etapa N de 10" from the status line, as 1 to 10.</summary>
@@ -74,6 +83,14 @@ internal sealed class Wizard : IDisposable
             foreach (Control child in control.Controls)
                 pending.Push(child);
         }
+    }
+
+    private static string FindStubs()
+    {
+        var folder = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "stubs")))
+            folder = Path.GetDirectoryName(folder.TrimEnd('/'))!;
+        return Path.Combine(folder, "stubs");
     }
 
     public void Dispose() => Form.Dispose();
