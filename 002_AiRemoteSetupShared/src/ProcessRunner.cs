@@ -40,6 +40,9 @@ internal static class ProcessRunner
             onOutput?.Invoke($"[timeout após {timeoutMs / 1000}s]");
             return -1;
         }
+        // The timed wait returns at exit, before the asynchronous readers reach end of stream; the
+        // untimed wait lets them hand on the last lines.
+        process.WaitForExit();
         return process.ExitCode;
     }
 
