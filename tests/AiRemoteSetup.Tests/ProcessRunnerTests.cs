@@ -17,7 +17,7 @@ public class ProcessRunnerTests
     [Fact]
     public void RunPastItsLimitKillsTheProcessTreeAndReturnsMinusOne()
     {
-        var marker = Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName());
+        var marker = Path.Combine(Wizard.NewFolder(), "marker");
         var lines = new List<string>();
         // The background child would create the marker after two seconds if only its parent died.
         int exitCode = ProcessRunner.Run("sh", $"-c \"(sleep 2; touch '{marker}') & wait\"", lines.Add, timeoutMs: 1000);

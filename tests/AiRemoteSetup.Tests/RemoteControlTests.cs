@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AiRemoteSetup.Shared;
 
 namespace AiRemoteSetup.Tests;
@@ -7,8 +6,7 @@ namespace AiRemoteSetup.Tests;
 // the stand-ins of stubs/ on PATH and the tests' own HOME.
 public class RemoteControlTests : IDisposable
 {
-    private readonly string _temp = Directory.CreateDirectory(
-        Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName())).FullName;
+    private readonly string _temp = Wizard.NewFolder();
     private readonly string _path;
     private readonly string _currentDirectory = Environment.CurrentDirectory;
 
@@ -78,7 +76,7 @@ public class RemoteControlTests : IDisposable
         // A claude of the test's own, first on PATH, records its folder and arguments.
         var claude = Path.Combine(_temp, "claude");
         File.WriteAllText(claude, "#!/bin/sh\n{ pwd; printf '%s\\n' \"$@\"; } > \"$0.tmp\" && mv \"$0.tmp\" \"$0.out\"\n");
-        Process.Start("chmod", $"+x \"{claude}\"")!.WaitForExit();
+        Wizard.MakeExecutable(claude);
         Environment.SetEnvironmentVariable("PATH", _temp + ":" + _path);
         var folder = Directory.CreateDirectory(Path.Combine(_temp, "My Project")).FullName;
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 
 // The wizard's windows and PATH belong to the whole test process, so tests run one at a time.
@@ -18,7 +19,7 @@ internal sealed class Wizard : IDisposable
     public Wizard(object? state = null)
     {
         UseStubs();
-        var data = Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName());
+        var data = NewFolder();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         StatePath = Path.Combine(data, "AI-Remote-Setup", "setup-state.json");
         if (state is not null)
@@ -30,6 +31,12 @@ internal sealed class Wizard : IDisposable
         Form.Show();
         Application.DoEvents();
     }
+
+    /// <summary>A new empty folder of the tests' own.</summary>
+    public static string NewFolder() => Directory.CreateDirectory(
+        Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName())).FullName;
+
+    public static void MakeExecutable(string file) => Process.Start("chmod", $"+x \"{file}\"")!.WaitForExit();
 
     public static void UseStubs()
     {

@@ -9,15 +9,12 @@ public class WizardStepTests
     private const string AppPathKey = @"Software\Microsoft\Windows\CurrentVersion\App Paths\ChatGPT.exe";
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ChatGPT-test";
 
-    private static string NewFolder() => Directory.CreateDirectory(
-        Path.Combine(Path.GetTempPath(), "ai-remote-setup-tests", Path.GetRandomFileName())).FullName;
-
     /// <summary>A program of the test's own that marks each start with a .ran file beside it.</summary>
     private static string Program(string folder, string name)
     {
         var file = Path.Combine(Directory.CreateDirectory(folder).FullName, name);
         File.WriteAllText(file, "#!/bin/sh\ntouch \"$0.ran\"\n");
-        Process.Start("chmod", $"+x \"{file}\"")!.WaitForExit();
+        Wizard.MakeExecutable(file);
         return file;
     }
 
@@ -31,10 +28,10 @@ public class WizardStepTests
         wizard.Click("Já instalei — verificar novamente");
         Assert.Equal(1, wizard.Step);
 
-        var startApps = Path.Combine(NewFolder(), "start-apps.txt");
+        var startApps = Path.Combine(Wizard.NewFolder(), "start-apps.txt");
         try
         {
-            var installed = NewFolder();
+            var installed = Wizard.NewFolder();
             Program(Path.Combine(installed, "app"), "ChatGPT Setup.exe");
             using (var uninstall = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
@@ -47,7 +44,7 @@ public class WizardStepTests
             wizard.Click("Verificar novamente");
             Assert.Contains("Encontrado por Registro de programas instalados. Versão detectada: 1.2.", wizard.Page);
 
-            Registry.CurrentUser.CreateSubKey(AppPathKey).SetValue("", Program(NewFolder(), "chatgpt.exe"));
+            Registry.CurrentUser.CreateSubKey(AppPathKey).SetValue("", Program(Wizard.NewFolder(), "chatgpt.exe"));
             wizard.Click("Verificar novamente");
             Assert.Contains("Encontrado por Registro do Windows. Versão detectada: não informada.", wizard.Page);
 
@@ -94,9 +91,9 @@ public class WizardStepTests
         Assert.Equal("✓ Pronto", wizard.Badge("Internet disponível"));
         Assert.Equal("! Atenção", wizard.Badge("ChatGPT em execução"));
 
-        var copy = Path.Combine(NewFolder(), "ChatGPT-test");
+        var copy = Path.Combine(Wizard.NewFolder(), "ChatGPT-test");
         File.Copy("/bin/sleep", copy);
-        Process.Start("chmod", $"+x \"{copy}\"")!.WaitForExit();
+        Wizard.MakeExecutable(copy);
         using var chatGpt = Process.Start(copy, "30")!;
         try
         {
@@ -132,7 +129,7 @@ public class WizardStepTests
         wizard.Click("Continuar");
         Assert.Equal(8, wizard.Step);
 
-        var folder = Path.Combine(NewFolder(), "Meu Projeto", "site");
+        var folder = Path.Combine(Wizard.NewFolder(), "Meu Projeto", "site");
         folderBox.Text = "  " + folder + " ";
         wizard.Click("Continuar");
         Assert.Equal(9, wizard.Step);
@@ -160,7 +157,7 @@ public class WizardStepTests
     [Fact]
     public void SiteStepFailuresStayOnTheStepWithTheirMessage()
     {
-        var folder = NewFolder();
+        var folder = Wizard.NewFolder();
         using var wizard = new Wizard(new { CurrentStep = 8, ProjectFolder = folder });
         wizard.Single<CheckBox>().Checked = true;
         var log = wizard.Single<TextBox>();
@@ -197,7 +194,7 @@ public class WizardStepTests
     [Fact]
     public void LastStepShowsTheFolderAndStartsOver()
     {
-        var folder = NewFolder();
+        var folder = Wizard.NewFolder();
         using var wizard = new Wizard(new { CurrentStep = 9, ProjectFolder = folder, WantsVercelSupabase = true });
         Assert.Contains(folder, wizard.Page);
         wizard.Click("Recomeçar configuração");
