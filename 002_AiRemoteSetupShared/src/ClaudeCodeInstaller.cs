@@ -81,7 +81,7 @@ public static class ClaudeCodeInstaller
         EnsureOnPath();
         // `claude` sem argumentos em modo interativo inicia o login OAuth
         // (case de assinatura Pro/Max) na primeira vez.
-        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && claude");
+        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && claude")?.Dispose();
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public static class ClaudeCodeInstaller
         // quote. A null prompt becomes an empty argument.
         var quotedPrompt = QuoteForCmd(prompt?.Replace("\"", "'") ?? "");
         ProcessRunner.RunVisible("cmd.exe",
-            $"/k cd /d \"{workingDirectory}\" && claude {quotedPrompt}");
+            $"/k cd /d \"{workingDirectory}\" && claude {quotedPrompt}")?.Dispose();
     }
 
     // Envolve o texto em aspas para o programa chamado, com cada caractere

@@ -65,10 +65,10 @@ public static class DevEnvironment
         onOutput?.Invoke("Abrindo login da Vercel no navegador...");
         // Login consoles open in their own windows and are not awaited. Returning true does not
         // mean either login finished.
-        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && vercel login");
+        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && vercel login")?.Dispose();
 
         onOutput?.Invoke("Abrindo login da Supabase no navegador...");
-        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && npx supabase login");
+        ProcessRunner.RunVisible("cmd.exe", $"/k cd /d \"{workingDirectory}\" && npx supabase login")?.Dispose();
 
         return true;
     }

@@ -38,11 +38,12 @@ public static partial class RemoteControlAutostart
 
         onOutput?.Invoke("Iniciando o Remote Control agora (não precisa esperar reiniciar o PC)...");
         // The script runs now. Because it sits in the Startup folder, it also runs at every logon.
+        // Only the handle is released; the script's window goes on.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(batPath)
         {
             UseShellExecute = true,
             WorkingDirectory = projectFolder,
-        });
+        })?.Dispose();
 
         return batPath;
     }
