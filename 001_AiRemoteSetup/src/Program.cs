@@ -501,7 +501,7 @@ internal sealed class SetupForm : Form
     {
         // The per-user App Paths entry is checked before the machine-wide one, and its unnamed
         // default value holds the executable path.
-        var appPathKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ChatGPT.exe")
+        using var appPathKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ChatGPT.exe")
             ?? Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ChatGPT.exe");
         var appPath = appPathKey?.GetValue("") as string;
         if (!string.IsNullOrWhiteSpace(appPath) && File.Exists(appPath))
@@ -518,36 +518,45 @@ internal sealed class SetupForm : Form
             Registry.LocalMachine.OpenSubKey(@"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall")
         }.Where(key => key is not null);
 
-        foreach (var key in keys)
+        // The three keys are opened together above, so all of them are closed after the scan,
+        // including when a hit returns early.
+        try
         {
-            foreach (string child in key!.GetSubKeyNames())
+            foreach (var key in keys)
             {
-                // A subkey that cannot be opened gives null, and the pattern check then treats it
-                // as a non-match.
-                using var install = key.OpenSubKey(child);
-                if (install?.GetValue("DisplayName") is not string name || !name.Contains("ChatGPT", StringComparison.OrdinalIgnoreCase))
+                foreach (string child in key!.GetSubKeyNames())
                 {
-                    continue;
-                }
+                    // A subkey that cannot be opened gives null, and the pattern check then treats it
+                    // as a non-match.
+                    using var install = key.OpenSubKey(child);
+                    if (install?.GetValue("DisplayName") is not string name || !name.Contains("ChatGPT", StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
 
-                var location = install.GetValue("InstallLocation") as string;
-                if (string.IsNullOrWhiteSpace(location) || !Directory.Exists(location))
-                {
-                    continue;
-                }
+                    var location = install.GetValue("InstallLocation") as string;
+                    if (string.IsNullOrWhiteSpace(location) || !Directory.Exists(location))
+                    {
+                        continue;
+                    }
 
-                var executable = Directory.EnumerateFiles(location, "*.exe", SearchOption.AllDirectories)
-                    .FirstOrDefault(file => Path.GetFileName(file).Contains("chatgpt", StringComparison.OrdinalIgnoreCase));
-                if (executable is not null)
-                {
-                    // Version falls back from the registry's DisplayVersion to the file's
-                    // ProductVersion, and then to "não informada".
-                    string version = install.GetValue("DisplayVersion")?.ToString()
-                        ?? FileVersionInfo.GetVersionInfo(executable).ProductVersion
-                        ?? "não informada";
-                    return new ChatGptInstallation("Registro de programas instalados", version, executable, null);
+                    var executable = Directory.EnumerateFiles(location, "*.exe", SearchOption.AllDirectories)
+                        .FirstOrDefault(file => Path.GetFileName(file).Contains("chatgpt", StringComparison.OrdinalIgnoreCase));
+                    if (executable is not null)
+                    {
+                        // Version falls back from the registry's DisplayVersion to the file's
+                        // ProductVersion, and then to "não informada".
+                        string version = install.GetValue("DisplayVersion")?.ToString()
+                            ?? FileVersionInfo.GetVersionInfo(executable).ProductVersion
+                            ?? "não informada";
+                        return new ChatGptInstallation("Registro de programas instalados", version, executable, null);
+                    }
                 }
             }
+        }
+        finally
+        {
+            foreach (var key in keys) { key!.Dispose(); }
         }
 
         return null;
