@@ -257,10 +257,20 @@ internal sealed class SetupForm : Form
         {
             // The text is trimmed and a blank entry is ignored, so Continue does nothing until a
             // folder is typed. CreateDirectory makes the whole path and accepts an existing
-            // folder, and the choice is saved before moving to step 8.
+            // folder, and the choice is saved before moving to step 8. A folder that can't be
+            // created (bad drive or characters, no access) is reported in the status line, and the
+            // step stays.
             string chosen = _folderTextBox!.Text.Trim();
             if (string.IsNullOrWhiteSpace(chosen)) { return; }
-            Directory.CreateDirectory(chosen);
+            try
+            {
+                Directory.CreateDirectory(chosen);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+            {
+                _status.Text = "Não foi possível criar a pasta: " + ex.Message;
+                return;
+            }
             _state.ProjectFolder = chosen;
             SaveState();
             ShowStep(8);

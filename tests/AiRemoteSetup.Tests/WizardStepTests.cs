@@ -129,6 +129,15 @@ public class WizardStepTests
         wizard.Click("Continuar");
         Assert.Equal(8, wizard.Step);
 
+        // A folder that can't be created, here one under a file, is reported and not saved.
+        var file = Path.Combine(Wizard.NewFolder(), "arquivo");
+        File.WriteAllText(file, "");
+        folderBox.Text = Path.Combine(file, "site");
+        wizard.Click("Continuar");
+        Assert.Contains("Não foi possível criar a pasta: ", wizard.Page);
+        Assert.Same(folderBox, wizard.Single<TextBox>());
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, wizard.Saved.GetProperty("ProjectFolder").ValueKind);
+
         var folder = Path.Combine(Wizard.NewFolder(), "Meu Projeto", "site");
         folderBox.Text = "  " + folder + " ";
         wizard.Click("Continuar");
