@@ -113,7 +113,7 @@ internal sealed class SetupForm : Form
             var step = index;
             bool active = index == _state.CurrentStep;
             bool done = index < _state.CurrentStep;
-            var label = new Button
+            var button = new Button
             {
                 Text = $"{index + 1}. {_stepNames[index]}",
                 AutoSize = true,
@@ -124,9 +124,9 @@ internal sealed class SetupForm : Form
                 Margin = new Padding(0, 0, 8, 0),
                 Padding = new Padding(7, 4, 7, 4)
             };
-            label.FlatAppearance.BorderSize = 0;
-            label.Click += (_, _) => ShowStep(step);
-            _steps.Controls.Add(label);
+            button.FlatAppearance.BorderSize = 0;
+            button.Click += (_, _) => ShowStep(step);
+            _steps.Controls.Add(button);
         }
 
         _status.Text = $"Etapa {_state.CurrentStep + 1} de {_stepNames.Length}  •  o progresso é salvo neste computador, sem credenciais.";
